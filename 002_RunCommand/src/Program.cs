@@ -1,0 +1,27 @@
+using System;
+using Util;
+
+namespace RunCommand
+{
+    internal static class Program
+    {
+        static void Main(string[] args)
+        {
+            string Result = string.Empty;
+
+            switch (args[0])
+            {
+                case "0":
+                    Dism.SaveDismInRegistry(ref Result);
+                    break;
+                case "1":
+                    // Mode 1 takes its command from the second argument.
+                    Dism.RunDismCommand(args[1], ref Result);
+                    break;
+            }
+
+            // Any mode other than 0 or 1 leaves Result empty, printing a blank line.
+            Console.WriteLine(Result);
+        }
+    }
+}
