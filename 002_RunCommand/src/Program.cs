@@ -12,11 +12,11 @@ namespace RunCommand
             switch (args[0])
             {
                 case "0":
-                    Dism.SaveDismInRegistry(ref Result);
+                    Dism.SaveDismInRegistry(out Result);
                     break;
                 case "1":
                     // Mode 1 takes its command from the second argument.
-                    Dism.RunDismCommand(args[1], ref Result);
+                    Dism.RunDismCommand(args[1], out Result);
                     break;
             }
 
