@@ -9,7 +9,7 @@ namespace RunCommand
         {
             string Result = string.Empty;
 
-            switch (args[0])
+            switch (args.Length > 0 ? args[0] : string.Empty)
             {
                 case "0":
                     Dism.SaveDismInRegistry(out Result);
@@ -20,7 +20,7 @@ namespace RunCommand
                     break;
             }
 
-            // Any mode other than 0 or 1 leaves Result empty, printing a blank line.
+            // No mode, or any mode other than 0 or 1, leaves Result empty, printing a blank line.
             Console.WriteLine(Result);
         }
     }
