@@ -39,7 +39,7 @@ namespace Util
         private static string DismArgumentSingle(string featureName)
         {
             // /all also enables any parent features the named feature depends on.
-            string message = (GetDismCommand() + @" /Online /Enable-Feature /FeatureName:" + featureName + @" /all");
+            string message = GetDismCommand() + @" /Online /Enable-Feature /FeatureName:" + featureName + @" /all";
             Console.WriteLine("Command: " + message);
             return message;
         }
@@ -134,7 +134,7 @@ namespace Util
                     // the form "name | state".
                     if (dismInfo.StartsWith("IIS-"))
                     {
-                        string[] dismInfoArr = dismInfo.Split(("|".ToCharArray()));
+                        string[] dismInfoArr = dismInfo.Split('|');
                         string name = dismInfoArr[0].Trim();
                         // A matching line without a "|" throws here, and the catch reports it as
                         // an error message.
